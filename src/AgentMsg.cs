@@ -123,3 +123,64 @@ internal class AgentMsg
     [JsonPropertyName("code"), JsonConverter(typeof(LenientLong))] public long? Code { get; set; }
     [JsonPropertyName("url")] public string? Url { get; set; }
 }
+
+/// <summary>Bir Başlat menüsü uygulaması: ad, shell:AppsFolder hedefi, base64 PNG küçük ikon ve desteklediği uzantılar.</summary>
+internal class AppInfo
+{
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("target")] public string? Target { get; set; }
+    [JsonPropertyName("icon")] public string? Icon { get; set; }
+    [JsonPropertyName("exts")] public string[]? Exts { get; set; }
+}
+
+/// <summary>"coh-config" ayarları: görev çubuğu, tam ekran algısı, kenar payları, ekranlar ve koyu tema.</summary>
+internal class CohInfo
+{
+    [JsonPropertyName("taskbar")] public bool? Taskbar { get; set; }
+    [JsonPropertyName("fs")] public bool? Fs { get; set; }
+    [JsonPropertyName("l")] public long? L { get; set; }
+    [JsonPropertyName("t")] public long? T { get; set; }
+    [JsonPropertyName("r")] public long? R { get; set; }
+    [JsonPropertyName("b")] public long? B { get; set; }
+    [JsonPropertyName("scr")] public long[]? Scr { get; set; }
+    [JsonPropertyName("dark")] public bool? Dark { get; set; }
+}
+
+/// <summary>Bildirim alanındaki bir simge; Png değişmediyse null gider, Ovf taşma alanındakiler için true.</summary>
+internal class TrayInfo
+{
+    [JsonPropertyName("id")] public long? Id { get; set; }
+    [JsonPropertyName("tip")] public string Tip { get; set; } = "";
+    [JsonPropertyName("png")] public string? Png { get; set; }
+    [JsonPropertyName("ovf")] public bool? Ovf { get; set; }
+}
+
+/// <summary>
+/// Host bazı sayıları metin olarak da yollar: bir JSON sayısı ya da sayı içeren bir metin okunur,
+/// başka her biçim (bool, nesne, dizi, kesirli ya da taşan sayı, bozuk metin) null olur, asla atmaz.
+/// Yazarken düz sayı yazar.
+/// </summary>
+internal sealed class LenientLong : JsonConverter<long?>
+{
+    public override bool HandleNull => true;
+
+    public override long? Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
+    {
+        switch (reader.TokenType)
+        {
+            case System.Text.Json.JsonTokenType.Number:
+                return reader.TryGetInt64(out var n) ? n : null;
+            case System.Text.Json.JsonTokenType.String:
+                return long.TryParse(reader.GetString()?.Trim(), System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var s) ? s : null;
+            default:
+                reader.Skip();
+                return null;
+        }
+    }
+
+    public override void Write(System.Text.Json.Utf8JsonWriter writer, long? value, System.Text.Json.JsonSerializerOptions options)
+    {
+        if (value is { } v) writer.WriteNumberValue(v);
+        else writer.WriteNullValue();
+    }
+}

@@ -150,6 +150,39 @@ static class AppDetails
         }
     }
 
+    /// <summary>Kabuk öğesinden (exe yolu ya da shell:AppsFolder\kimlik) istenen boyutta simge → PNG; alınamazsa null.</summary>
+    public static unsafe byte[]? BigIcon(string target, int size)
+    {
+        size = Math.Clamp(size, 16, 256);
+        var iid = new Guid("bcc18b79-ba16-442f-80c4-8a59c30c463b"); // IShellItemImageFactory
+        if (SHCreateItemFromParsingName(target, 0, ref iid, out var factory) != 0 || factory == 0) return null;
+        var vt = *(nint**)factory;
+        nint bmp = 0;
+        try
+        {
+            // IUnknown'dan sonraki ilk yöntem GetImage(SIZE, SIIGBF, HBITMAP*); 0x4 = SIIGBF_ICONONLY
+            var hr = ((delegate* unmanaged[Stdcall]<nint, SIZE, uint, nint*, int>)vt[3])(factory, new SIZE { cx = size, cy = size }, 0x4, &bmp);
+            if (hr != 0 || bmp == 0 || GetObjectW(bmp, sizeof(BITMAP), out var bm) == 0) return null;
+            // Simge istenenden küçük olabilir; gerçek boyut bitmap'ten alınır
+            int w = bm.bmWidth, h = Math.Abs(bm.bmHeight);
+            if (w <= 0 || h <= 0) return null;
+            var bgra = new byte[w * h * 4];
+            var bi = stackalloc byte[sizeof(BITMAPINFOHEADER) + 16];
+            // Negatif yükseklik: üst satır önce
+            *(BITMAPINFOHEADER*)bi = new BITMAPINFOHEADER { biSize = (uint)sizeof(BITMAPINFOHEADER), biWidth = w, biHeight = -h, biPlanes = 1, biBitCount = 32 };
+            var dc = GetDC(0);
+            int lines;
+            fixed (byte* p = bgra) lines = GetDIBits(dc, bmp, 0, (uint)h, p, bi, 0);
+            ReleaseDC(0, dc);
+            return lines == h ? Png.Encode(Unpremultiply(bgra, w * h), w, h) : null;
+        }
+        finally
+        {
+            if (bmp != 0) DeleteObject(bmp);
+            ((delegate* unmanaged[Stdcall]<nint, uint>)vt[2])(factory); // Release
+        }
+    }
+
     /// <summary>Sıcak renk, alfa premultiplied (SHGetImageList iconu): renk alfayla çarpılmış. Mac ARGB renkleri olduğu gibi alfayla çarpar — renkler solar. Düzelt; çıktı RGBA sırasındadır.</summary>
     internal static byte[] Unpremultiply(byte[] bgra, int n)
     {

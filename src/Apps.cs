@@ -27,7 +27,7 @@ static partial class Apps
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int MessageBoxW(nint hWnd, string text, string caption, uint type);
     const uint SHGFI_PIDL = 0x8, SHGFI_ICON = 0x100;
     const uint MB_ICONERROR = 0x10, MB_ICONINFORMATION = 0x40, MB_TOPMOST = 0x40000;
-    const string MsgClass = "vmctl-agent-user";
+    internal const string MsgClass = "vmctl-agent-user";
     const nint CopyMagicMac = 0x564D4F4D;
 
     [StructLayout(LayoutKind.Sequential)]
@@ -189,6 +189,18 @@ static partial class Apps
         var ok = Shell(verb, file2, p);
         Log.Write($"[apps] launch {target} {file} -> {file2} {ok}");
         send?.Invoke(Proto.Status("launch", ok ? "ok " + Path.GetFileName(file2) : $"hata {Marshal.GetLastWin32Error()}"));
+    }
+
+    /// <summary>ShellExecuteExW ile fiili (open, openas, runas) uygular; başarısızsa hata Marshal.GetLastWin32Error'dadır.</summary>
+    internal static unsafe bool Shell(string verb, string file, string parameters)
+    {
+        fixed (char* v = verb, f = file, p = parameters)
+        {
+            // 0x100 is SEE_MASK_NOASYNC: the calling threads pump no messages, so the launch must be
+            // finished when the call returns. 1 is SW_SHOWNORMAL.
+            var info = new SHELLEXECUTEINFOW { cbSize = (uint)sizeof(SHELLEXECUTEINFOW), fMask = 0x100, lpVerb = v, lpFile = f, lpParameters = p, nShow = 1 };
+            return ShellExecuteExW(ref info);
+        }
     }
 
     /// <summary>

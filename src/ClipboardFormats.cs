@@ -286,3 +286,11 @@ internal static class ClipCodec {
         return list;
     }
 }
+
+internal static class ClipText {
+    // Host tarafinda satir sonu LF; Windows panosunda CRLF.
+    public static string ToHost(string text) => text.Replace("\r\n", "\n").Replace('\r', '\n');
+
+    // Once LF'ye indirgenir, boylece var olan CRLF ikilenmez.
+    public static string ToWindows(string text) => ToHost(text).Replace("\n", "\r\n");
+}

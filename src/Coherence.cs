@@ -128,6 +128,46 @@ internal static partial class Coherence
             Native.PostMessageW(hwnd, WmKick, 0, 0);
     }
 
+    // Uyum is parcaciginin govdesi: ileti penceresi, oran zamanlayicisi, kabuk kancasi ve ileti dongusu.
+    private static unsafe void Loop()
+    {
+        // Per-monitor-aware-v2: window rects, screen metrics and moves on this thread are in the
+        // same physical coordinates as the host.
+        try { SetThreadDpiAwarenessContext(-4); } catch { } // PER_MONITOR_AWARE_V2
+        var inst = Native.GetModuleHandleW(null);
+        // The class is registered once per process and never unregistered, so the name stays
+        // allocated. StartFlashHook creates its shell window from the same class.
+        var wc = new Native.WNDCLASSEXW
+        {
+            cbSize = (uint)sizeof(Native.WNDCLASSEXW),
+            lpfnWndProc = (nint)(delegate* unmanaged[Stdcall]<nint, uint, nint, nint, nint>)&WndProc,
+            hInstance = inst,
+            lpszClassName = Marshal.StringToHGlobalUni("vmctl-coherence"),
+        };
+        if (Native.RegisterClassExW(ref wc) == 0)
+            Log.Write($"[coherence] pencere sinifi {Marshal.GetLastWin32Error()}");
+        var h = Native.CreateWindowExW(0, "vmctl-coherence", "vmctl-coherence", 0, 0, 0, 0, 0,
+                                       Native.HWND_MESSAGE, 0, inst, 0);
+        if (h == 0)
+        {
+            Log.Write($"[coherence] ileti penceresi {Marshal.GetLastWin32Error()}");
+            return;
+        }
+        rateTimer = new HiResOneShot(h, WmRate);
+        if (!rateTimer.HighRes)
+            Log.Write("[coherence] yuksek cozunurluklu zamanlayici yok" + (rateTimer.Ok ? "" : ", WM_TIMER kullanilacak"));
+        hwnd = h;
+        RestoreTaskbarAfterCrash();
+        StartFlashHook(inst);
+        // Messages posted before hwnd was set are still in the inbox. This first kick drains them.
+        Native.PostMessageW(h, WmKick, 0, 0);
+        while (Native.GetMessageW(out var m, 0, 0, 0) > 0)
+        {
+            Native.TranslateMessage(ref m);
+            Native.DispatchMessageW(ref m);
+        }
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     private static nint WndProc(nint h, uint m, nint w, nint l)
     {
@@ -193,6 +233,51 @@ internal static partial class Coherence
             case "window-cmd": Command(a); break;
             case "coh-config": ApplyConfig(a); ApplyTheme(true); break;
             case "coh-new-window": NewWindow(a); break;
+        }
+    }
+
+    // Uyum kipini acar/kapatir; her boru kopusunda false ile de cagrilir, ayni duruma ikinci cagri bir sey yapmaz.
+    private static unsafe void SetActive(bool on)
+    {
+        if (on == active) return;
+        // active is set before the look is applied, because ApplyTheme acts only while active.
+        active = on;
+        Log.Write("[coherence] uyum kipi " + (on ? "acik" : "kapali"));
+        if (on)
+        {
+            var fn = (nint)(delegate* unmanaged[Stdcall]<nint, uint, nint, int, int, uint, uint, void>)&OnWinEvent;
+            // Out-of-context hooks (called on this thread, which pumps messages), skipping our own
+            // process: A covers EVENT_SYSTEM_FOREGROUND..MINIMIZEEND (with MOVESIZESTART/END), B
+            // covers EVENT_OBJECT_CREATE..NAMECHANGE (with DESTROY and LOCATIONCHANGE).
+            hookA = SetWinEventHook(0x0003, 0x0017, 0, fn, 0, 0, 2 /*WINEVENT_SKIPOWNPROCESS*/);
+            hookB = SetWinEventHook(0x8000, 0x800C, 0, fn, 0, 0, 2 /*WINEVENT_SKIPOWNPROCESS*/);
+            if (hookA == 0 || hookB == 0)
+                Log.Write($"[coherence] olay kancasi kurulamadi ({hookA}/{hookB})");
+            SetTimer(hwnd, TimerPeriodic, 500, 0);
+            HideTaskbar(!showTaskbar);
+            ApplyWorkArea(true);
+            ApplyLook(true);
+            KeySnapActive(true);
+            Integrations.CoherenceActive(true);
+            // A new session gets the full list and every icon again, even if nothing changed since
+            // the last one.
+            iconSent.Clear();
+            lastKey = null;
+            Snapshot(true);
+            ReportBlockers();
+            ReportShellHook();
+        }
+        else
+        {
+            if (hookA != 0) UnhookWinEvent(hookA);
+            if (hookB != 0) UnhookWinEvent(hookB);
+            hookA = hookB = 0;
+            KillTimer(hwnd, TimerPeriodic);
+            HideTaskbar(false);
+            ApplyWorkArea(false);
+            ApplyLook(false);
+            KeySnapActive(false);
+            Integrations.CoherenceActive(false);
         }
     }
 
@@ -510,6 +595,105 @@ internal static partial class Coherence
         catch { return null; }
     }
 
+    // Pencere listesi: gorunen ust pencereler yukaridan asagi (z), bant pencereleri en ustte.
+    private static unsafe void Snapshot(bool force)
+    {
+        var sw = GetSystemMetrics(0 /*SM_CXSCREEN*/);
+        var sh = GetSystemMetrics(1 /*SM_CYSCREEN*/);
+        var fg = GetForegroundWindow();
+        var cb = new char[256];
+        enumBuf.Clear();
+        bandBuf.Clear();
+        // EnumWindows walks the top-level windows from the top of the z-order down.
+        EnumWindows((nint)(delegate* unmanaged[Stdcall]<nint, nint, int>)&EnumProc, 0);
+        // Band windows (notifications, clipboard history) always sit above the desktop band, so
+        // those to be shown are collected first and listed before all others.
+        foreach (var h in enumBuf)
+        {
+            var cls = ClassOf(h, cb);
+            if (cls != "Windows.UI.Core.CoreWindow") continue;
+            if (!Frame(h, out var r)) continue;
+            if (CoherencePopups.ShowBandWindow(cls, ProcName(h), IsWindowVisible(h), Cloaked(h),
+                                               r.right - r.left, r.bottom - r.top, sw, sh))
+                bandBuf.Add(h);
+        }
+        var list = new List<WinInfo>();
+        for (var i = 0; i < bandBuf.Count + enumBuf.Count; i++)
+        {
+            var band = i < bandBuf.Count;
+            var h = band ? bandBuf[i] : enumBuf[i - bandBuf.Count];
+            var cls = ClassOf(h, cb);
+            // CoreWindows are shown only through the band check above. Shell and system classes,
+            // hidden and cloaked windows are not shown at all.
+            if (!band && (SkipClasses.Contains(cls) || !IsWindowVisible(h) || Cloaked(h))) continue;
+            if (!Frame(h, out var efb) || efb.right <= efb.left || efb.bottom <= efb.top) continue;
+            var id = h.ToInt64();
+            var proc = ProcName(h);
+            var owner = GetWindow(h, 4 /*GW_OWNER*/);
+            var ex = GetWindowLongPtrW(h, -20 /*GWL_EXSTYLE*/).ToInt64();
+            var min = IsIconic(h);
+            var c = ContentFrame(h, cls, efb);
+            var ntf = band && CoherencePopups.IsNotification(proc, WindowBand(h));
+            long[]? cards = null;
+            if (ntf)
+            {
+                // A notification window is transparent around its cards. Stacked cards come from
+                // UI Automation; until they are known, or if they get too small, the window is
+                // cropped to a single card.
+                var dpi = (int)GetDpiForWindow(h);
+                cards = CoherenceCards.Get(h, efb.left, efb.top, efb.right, efb.bottom);
+                if (cards is not null) cards = CoherencePopups.InsetCards(cards, dpi);
+                var (l, t, r, b) = cards is not null
+                    ? CoherencePopups.CardBounds(cards)
+                    : CoherencePopups.ToastCard(efb.left, efb.top, efb.right, efb.bottom, dpi);
+                c = new RECT { left = l, top = t, right = r, bottom = b };
+            }
+            // A window owned by the taskbar or the desktop floats like a band window.
+            var shellOwned = owner != 0 && CoherencePopups.OwnedByShell(ClassOf(owner, cb));
+            list.Add(new WinInfo
+            {
+                Id = id,
+                X = c.left,
+                Y = c.top,
+                W = c.right - c.left,
+                H = c.bottom - c.top,
+                Title = Title(h),
+                Z = list.Count,
+                State = min ? "minimized" : IsZoomed(h) || PseudoMaximized(h, c) ? "maximized" : null,
+                Owner = owner != 0 ? owner.ToInt64() : null,
+                Proc = proc,
+                Fs = FullscreenCandidate(fg, h, owner, min, ex, band, efb, sw, sh) ? true : null,
+                Top = CoherencePopups.Topmost(ex, band || shellOwned) ? true : null,
+                Ntf = ntf ? true : null,
+                Cards = cards,
+                Efb = [efb.left, efb.top, efb.right - efb.left, efb.bottom - efb.top],
+            });
+            if (!band) LookWindow(h, $"{cls} {proc}", efb);
+            // The icon of an unowned window goes to the host once. Past 512 entries, handles of
+            // dead windows are pruned.
+            if (owner == 0 && !band && iconSent.Add(id))
+            {
+                if (iconSent.Count > 512) iconSent.RemoveWhere(x => !IsWindow((nint)x));
+                if (Icon(h) is { } png) send?.Invoke(Proto.CohIcon(id, png));
+            }
+        }
+        var (tb, work, tdpi) = CoherenceTaskbar.Read();
+        var wins = list.ToArray();
+        long? f = fg != 0 ? fg.ToInt64() : null;
+        // Unless forced, an unchanged list is not sent again.
+        var key = Proto.WindowsKey(sw, sh, f, wins, tb, work, tdpi);
+        if (!force && lastKey is not null && key.SequenceEqual(lastKey)) return;
+        lastKey = key;
+        send?.Invoke(Proto.Windows(++seq, sw, sh, f, wins, tb, work, tdpi));
+    }
+
+    // DWM genisletilmis cerceve sinirlari; DWM veremezse pencere dikdortgeni.
+    private static unsafe bool Frame(nint h, out RECT r)
+        => DwmGetWindowAttribute(h, 9 /*DWMWA_EXTENDED_FRAME_BOUNDS*/, out r, sizeof(RECT)) == 0 || GetWindowRect(h, out r);
+
+    private static bool Cloaked(nint h)
+        => DwmGetWindowAttribute(h, 14 /*DWMWA_CLOAKED*/, out int v, 4) == 0 && v != 0;
+
     // ------------------------------------------------------------------
     // Mac'ten gelen komutlar (window-cmd mesajlari)
     // ------------------------------------------------------------------
@@ -819,6 +1003,25 @@ internal static partial class Coherence
         }
         if (on)
             Log.Write("[coherence] klavye yaslamasi " + (enabled ? "acik" : "kapali (KeySnap=0)"));
+    }
+
+    // Alt duzey klavye kancasinin is parcacigi: bir kez baslar, hic durmaz; keySnapOn onu acar/kapatir.
+    private static unsafe void KeyLoop()
+    {
+        var hook = SetWindowsHookExW(13 /*WH_KEYBOARD_LL*/,
+                                     (nint)(delegate* unmanaged[Stdcall]<int, nint, nint, nint>)&KeyProc,
+                                     Native.GetModuleHandleW(null), 0);
+        if (hook == 0)
+        {
+            Log.Write($"[coherence] klavye kancasi {Marshal.GetLastWin32Error()}");
+            return;
+        }
+        // The low-level hook is called on this thread, so it must keep pumping messages.
+        while (Native.GetMessageW(out var m, 0, 0, 0) > 0)
+        {
+            Native.TranslateMessage(ref m);
+            Native.DispatchMessageW(ref m);
+        }
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
@@ -1249,7 +1452,7 @@ internal static partial class Coherence
             pick.Add(MaxP(mi.rcMonitor));
             var (kind, clamp) = CoherenceSnap.Decide(MaxP(hsize), zoomed, arranged,
                                                      [.. pick], MaxP(clw[i]));
-            if (kind == CoherenceSnap.Kind.Pass)
+            if (kind == CoherenceSnap.Kind.None)
             {
                 clampedTo.Remove(h.ToInt64());
                 return;

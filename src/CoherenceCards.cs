@@ -148,6 +148,84 @@ internal static partial class CoherenceCards
         }
     }
 
+    /// <summary>
+    /// Pencerenin UIA ağacındaki bildirim kartlarının (FlexibleToastView) dikdörtgenleri; ilk sorguda ağaç bir kez
+    /// günlüğe yazılır. Kart dizisi PickCards kurallarına uymazsa null.
+    /// </summary>
+    private static unsafe long[]? Query(nint uia, nint hwnd, (int, int, int, int) rect)
+    {
+        nint root = 0, cond = 0, all = 0;
+        try
+        {
+            // IUIAutomation::ElementFromHandle (6), CreateTrueCondition (21).
+            if (((delegate* unmanaged[Stdcall]<nint, nint, nint*, int>)VT(uia, 6))(uia, hwnd, &root) != 0 || root == 0)
+                return null;
+            if (((delegate* unmanaged[Stdcall]<nint, nint*, int>)VT(uia, 21))(uia, &cond) != 0 || cond == 0)
+                return null;
+            // IUIAutomationElement::FindAll (6) with TreeScope_Descendants (4): one flat list serves both
+            // the card search and the tree log.
+            if (((delegate* unmanaged[Stdcall]<nint, int, nint, nint*, int>)VT(root, 6))(root, 4, cond, &all) != 0 || all == 0)
+                return null;
+            int n = 0;
+            // IUIAutomationElementArray::get_Length (3), GetElement (4).
+            ((delegate* unmanaged[Stdcall]<nint, int*, int>)VT(all, 3))(all, &n);
+            var cands = new List<(int, int, int, int)>();
+            // Only structure goes to the log (type, class, automation id, rect); names hold notification text.
+            var tree = loggedTree ? null : new List<string>();
+            for (int i = 0; i < n; i++)
+            {
+                nint el = 0;
+                if (((delegate* unmanaged[Stdcall]<nint, int, nint*, int>)VT(all, 4))(all, i, &el) != 0 || el == 0)
+                    continue;
+                try
+                {
+                    var cls = Str(el, 30); // get_CurrentClassName
+                    RECT r;
+                    // get_CurrentBoundingRectangle (43); a failed call leaves no candidate.
+                    if (((delegate* unmanaged[Stdcall]<nint, RECT*, int>)VT(el, 43))(el, &r) != 0) continue;
+                    // Her bildirim kartı bir FlexibleToastView öğesidir.
+                    if (cls == "FlexibleToastView")
+                        cands.Add((r.left, r.top, r.right - r.left, r.bottom - r.top));
+                    if (tree is not null && tree.Count < 64)
+                    {
+                        int type = 0;
+                        ((delegate* unmanaged[Stdcall]<nint, int*, int>)VT(el, 21))(el, &type); // get_CurrentControlType
+                        tree.Add($"{type} {cls}#{Str(el, 29)} {r.left},{r.top} {r.right - r.left}x{r.bottom - r.top}"); // get_CurrentAutomationId
+                    }
+                }
+                finally { Release(el); }
+            }
+            if (tree is not null)
+            {
+                loggedTree = true;
+                Log.Write($"[coherence] kartlar: UIA ağacı {hwnd:X} ({n} öğe): {string.Join("; ", tree)}");
+            }
+            var (left, top, right, bottom) = rect;
+            return CoherencePopups.PickCards(cands, left, top, right, bottom);
+        }
+        finally
+        {
+            Release(all);
+            Release(cond);
+            Release(root);
+        }
+    }
+
+    /// <summary>BSTR döndüren özellik okuyucusu; BSTR SysFreeString ile bırakılır, hata boş metin verir.</summary>
+    private static unsafe string Str(nint obj, int slot)
+    {
+        nint b = 0;
+        if (((delegate* unmanaged[Stdcall]<nint, nint*, int>)VT(obj, slot))(obj, &b) != 0 || b == 0) return "";
+        try { return Marshal.PtrToStringBSTR(b); }
+        finally { SysFreeString(b); }
+    }
+
+    /// <summary>IUnknown::Release (2); boş işaretçi atlanır.</summary>
+    private static unsafe void Release(nint obj)
+    {
+        if (obj != 0) ((delegate* unmanaged[Stdcall]<nint, uint>)VT(obj, 2))(obj);
+    }
+
     /// <summary>COM nesnesinin sanal tablosundaki <paramref name="slot"/> numaralı yöntem.</summary>
     private static unsafe nint VT(nint obj, int slot) => ((nint*)*(nint*)obj)[slot];
 

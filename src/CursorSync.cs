@@ -102,6 +102,41 @@ internal static partial class CursorSync
         SystemParametersInfoW(0x57u /*SPI_SETCURSORS*/, 0, IntPtr.Zero, 0);
     }
 
+    /// <summary>Sistem imleclerinin sekilleri turleriyle onbellege alinir, sonra konuk imleci
+    /// saydam imleclerle gizlenir; degisiklikler WinEvent kancasi ve zamanlayiciyla izlenir.</summary>
+    private static unsafe void Enable()
+    {
+        active = true;
+        // Gizlemeden once: SetSystemCursor tutamaci degistirmez, yalniz icerigini, bu yuzden
+        // sonra ayni tutamactan saydam sekil okunurdu
+        for (int i = 0; i < Ocr.Length; i++)
+        {
+            IntPtr h = LoadCursorW(IntPtr.Zero, (IntPtr)Ocr[i]);
+            if (h == IntPtr.Zero) continue;
+            var extracted = Extract(h);
+            var shape = extracted is null ? new Shape(null, 0, 0) : Animate(h, extracted, SchemeNames[i]);
+            cache[h] = shape with { Kind = Kinds[i] };
+        }
+        // Saydam imlec: AND maskesi tamamen 1, XOR 0; SetSystemCursor her birini yok eder
+        int hidden = 0;
+        IntPtr inst = Native.GetModuleHandleW(null);
+        byte[] and = new byte[32 * 32 / 8], xor = new byte[32 * 32 / 8];
+        Array.Fill(and, (byte)0xFF);
+        foreach (int id in Ocr)
+        {
+            IntPtr blank = CreateCursor(inst, 0, 0, 32, 32, and, xor);
+            if (blank != IntPtr.Zero && SetSystemCursor(blank, (uint)id)) hidden++;
+        }
+        var proc = (IntPtr)(delegate* unmanaged[Stdcall]<IntPtr, uint, IntPtr, int, int, uint, uint, void>)&OnWinEvent;
+        hookShow = SetWinEventHook(EVENT_OBJECT_SHOW, EVENT_OBJECT_HIDE, IntPtr.Zero, proc, 0, 0, WINEVENT_OUTOFCONTEXT);
+        hookName = SetWinEventHook(EVENT_OBJECT_NAMECHANGE, EVENT_OBJECT_NAMECHANGE, IntPtr.Zero, proc, 0, 0, WINEVENT_OUTOFCONTEXT);
+        // Kancanin kacirdigi degisiklikler icin yoklama
+        SetTimer(hwnd, UP, 250, (IntPtr)(delegate* unmanaged[Stdcall]<IntPtr, uint, nuint, uint, void>)&OnTimer);
+        last = null;
+        Log.Write($"[imlec] istemci imleci etkin: {cache.Count} sistem imleci onbellekte, {hidden}/{Ocr.Length} gizlendi");
+        Poll();
+    }
+
     private static void Disable()
     {
         active = false;
@@ -193,6 +228,24 @@ internal static partial class CursorSync
             if (info.hbmMask != IntPtr.Zero) DeleteObject(info.hbmMask);
             if (info.hbmColor != IntPtr.Zero) DeleteObject(info.hbmColor);
         }
+    }
+
+    /// <summary>Bitmap → 32 bit BGRA satirlar, ust satir once (CursorShape.ToRgba'nin okudugu bicim)</summary>
+    private static unsafe byte[]? Bits(IntPtr hbitmap, int w, int h)
+    {
+        byte[] bits = new byte[w * h * 4];
+        IntPtr dc = GetDC(IntPtr.Zero);
+        try
+        {
+            fixed (byte* bmi = new byte[sizeof(BITMAPINFOHEADER) + 16])
+            fixed (byte* p = bits)
+            {
+                // Negatif yukseklik: yukaridan asagi DIB
+                *(BITMAPINFOHEADER*)bmi = new BITMAPINFOHEADER { biSize = (uint)sizeof(BITMAPINFOHEADER), biWidth = w, biHeight = -h, biPlanes = 1, biBitCount = 32 };
+                return GetDIBits(dc, hbitmap, 0, (uint)h, p, bmi, 0) == h ? bits : null;
+            }
+        }
+        finally { ReleaseDC(IntPtr.Zero, dc); }
     }
 
     /// <summary>Animasyonlu imlec: kare sayisi GetCursorFrameInfo'dan, olmazsa duzenin ANI
@@ -294,6 +347,8 @@ internal static partial class CursorSync
     private const uint UP = unchecked((uint)0x7C01);
     private const uint DI_NORMAL = 0x3;
     private const uint WM_CURSOR_MODE = 0x8020;
+    private const uint EVENT_OBJECT_SHOW = 0x8002, EVENT_OBJECT_HIDE = 0x8003, EVENT_OBJECT_NAMECHANGE = 0x800C;
+    private const uint WINEVENT_OUTOFCONTEXT = 0x0000;
 
     private struct CURSORINFO { public uint cbSize, flags; public IntPtr hCursor; public POINT pt; }
     private struct POINT { public int x, y; }

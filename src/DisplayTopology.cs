@@ -36,6 +36,62 @@ static partial class DisplayTopology
         new Thread(Loop) { IsBackground = true, Name = "display-topology" }.Start();
     }
 
+    /// <summary>
+    /// Gizli üst düzey pencere: WM_DISPLAYCHANGE üst düzey pencerelere yayınlanır, ileti
+    /// penceresine (HWND_MESSAGE) ulaşmaz. Zamanlayıcı 2 düzenli denetim içindir.
+    /// </summary>
+    static unsafe void Loop()
+    {
+        nint inst = Native.GetModuleHandleW(null);
+        fixed (char* cls = "vmctl-display")
+        {
+            var wc = new Native.WNDCLASSEXW
+            {
+                cbSize = (uint)sizeof(Native.WNDCLASSEXW),
+                lpfnWndProc = (nint)(delegate* unmanaged<nint, uint, nint, nint, nint>)&WndProc,
+                hInstance = inst,
+                lpszClassName = (nint)cls,
+            };
+            Native.RegisterClassExW(ref wc);
+        }
+        nint h = Native.CreateWindowExW(0x00000080 /*WS_EX_TOOLWINDOW*/, "vmctl-display", "vmctl-display",
+            0x80000000 /*WS_POPUP*/, 0, 0, 0, 0, 0, 0, inst, 0);
+        if (h == 0)
+        {
+            Log.Write($"[ekran] pencere oluşturulamadı {Marshal.GetLastWin32Error()}");
+            return;
+        }
+        Check("başlangıç");
+        SetTimer(h, 2, 5000, 0);
+        while (Native.GetMessageW(out var msg, 0, 0, 0) > 0)
+        {
+            Native.TranslateMessage(ref msg);
+            Native.DispatchMessageW(ref msg);
+        }
+    }
+
+    /// <summary>
+    /// Düzeni uygular, sonucu günlüğe yazar. Aynı düzen başarısız olduysa (anahtar: why) bir
+    /// dakika boyunca yeniden denenmez; aksi halde düzenli denetim her seferinde yeniden dener.
+    /// </summary>
+    static unsafe void Apply(PathInfo[] paths, ModeInfo[] modes, string why, string? initNote)
+    {
+        if (why == lastFailKey && Environment.TickCount64 - lastFailTick < 60000) return;
+        int r;
+        fixed (PathInfo* pp = paths) fixed (ModeInfo* pm = modes)
+            r = SetDisplayConfig((uint)paths.Length, pp, (uint)modes.Length, pm,
+                SDC_APPLY | SDC_USE_SUPPLIED_DISPLAY_CONFIG | SDC_SAVE_TO_DATABASE | SDC_ALLOW_CHANGES);
+        string note = initNote != null ? initNote + ": " : "";
+        if (r == 0)
+        {
+            lastFailKey = null;
+            Log.Write($"[ekran] {note}{why}: SetDisplayConfig tamam");
+            return;
+        }
+        lastFailKey = why; lastFailTick = Environment.TickCount64;
+        Log.Write($"[ekran] {note}{why}: SetDisplayConfig HATA {r}");
+    }
+
     [UnmanagedCallersOnly]
     static nint WndProc(nint h, uint m, nint w, nint l)
     {
@@ -350,6 +406,8 @@ static partial class DisplayTopology
     const uint QDC_ALL_PATHS = 1, QDC_ONLY_ACTIVE_PATHS = 2;
 
     const int ERROR_INSUFFICIENT_BUFFER = 122;
+
+    const uint SDC_USE_SUPPLIED_DISPLAY_CONFIG = 0x20, SDC_APPLY = 0x80, SDC_SAVE_TO_DATABASE = 0x200, SDC_ALLOW_CHANGES = 0x400;
 
     [StructLayout(LayoutKind.Sequential)]
     struct LUID { public uint Low; public int High; }

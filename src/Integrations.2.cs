@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using System.Text.Json;
 
 namespace VmctlAgent;
@@ -40,6 +41,38 @@ internal static partial class Integrations
                 Command(cohOn ? "dismiss on" : "dismiss off");
             }
         }
+    }
+
+    /// <summary>
+    /// İşçi çalışıyorsa true. Değilse bu exe "worker" kipinde başlatılır; son bir dakikada beşten
+    /// fazla başlatma olmaz, böylece hep çöken bir işçi durmadan yeniden başlatılmaz.
+    /// </summary>
+    private static bool EnsureWorker()
+    {
+        lock (gate) { if (worker is { HasExited: false }) return true; }
+        var now = DateTime.UtcNow;
+        while (restarts.Count > 0 && now - restarts.Peek() > TimeSpan.FromMinutes(1)) restarts.Dequeue();
+        if (restarts.Count >= 5) { Log.Write("[entegr] isci cok sik baslatildi, bekleniyor"); return false; }
+        restarts.Enqueue(now);
+        Process p;
+        try
+        {
+            // BOM'suz UTF-8: ilk komut satırının başına görünmez bir karakter eklenmesin.
+            p = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "worker")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                StandardInputEncoding = new UTF8Encoding(false),
+                StandardOutputEncoding = Encoding.UTF8,
+            })!;
+        }
+        catch (Exception e) { Log.Write("[entegr] isci baslatilamadi: " + e.Message); return false; }
+        lock (gate) worker = p;
+        new Thread(() => ReadWorker(p)) { IsBackground = true, Name = "integrations-worker" }.Start();
+        Log.Write($"[entegr] isci basladi (pid {p.Id})");
+        return true;
     }
 
     private static void StopWorker()

@@ -23,6 +23,7 @@ internal static partial class Integrations
     private static extern int SHGetPropertyStoreForWindow(
         IntPtr h, ref Guid iid, out IntPtr ppv);
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr h);
+    [DllImport("user32.dll")] private static extern bool EnumWindows(IntPtr cb, IntPtr l);
     [DllImport("user32.dll")] private static extern IntPtr GetWindow(IntPtr h, uint u);
     [DllImport("user32.dll")] private static extern IntPtr GetWindowLongPtrW(IntPtr h, int i);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr h, out uint pid);
@@ -42,11 +43,11 @@ internal static partial class Integrations
     private static extern bool QueryFullProcessImageNameW(
         IntPtr hProc, uint flags, [Out] char[] sb, ref uint size);
 
-    private static Action<byte[]> send;
-    private static Process worker;
+    private static Action<byte[]>? send;
+    private static Process? worker;
     private static bool notifyOn, trayOn, cohOn;
     private static long traySeq;
-    private static Func<IntPtr, bool> enumCb;
+    private static Func<IntPtr, bool>? enumCb;
 
     public static void CoherenceActive(bool a) { Post(new AgentMsg { Type = "coh-active", Enabled = a }); }
 

@@ -88,6 +88,8 @@ internal static class Native
     /// -3 is HWND_MESSAGE; used as a parent it creates a message-only window with no UI.
     /// </summary>
     public static readonly nint HWND_MESSAGE = new(-3);
+    public const uint WM_CLIPBOARDUPDATE = 0x031D, WM_COPYDATA = 0x004A;
+    public const uint GENERIC_READ = 0x80000000, OPEN_EXISTING = 3, FILE_FLAG_OVERLAPPED = 0x40000000;
 
     // ---------------- Pano ----------------
     [DllImport("user32.dll", SetLastError = true)] public static extern bool AddClipboardFormatListener(nint hwnd);
@@ -102,6 +104,8 @@ internal static class Native
     [DllImport("kernel32.dll", SetLastError = true)] public static extern bool GlobalUnlock(nint h);
     [DllImport("kernel32.dll", SetLastError = true)] public static extern nint GlobalFree(nint h);
     [DllImport("kernel32.dll")] public static extern nuint GlobalSize(nint h);
+    public const uint CF_UNICODETEXT = 13, CF_HDROP = 15, CF_DIB = 8, CF_DIBV5 = 17;
+    public const uint GMemMoveable = 0x0002;
 
     // ---------------- Çözünürlük/renk ----------------
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -126,4 +130,7 @@ internal static class Native
         public uint dmBitsPerPel, dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency;
         public uint dmICMMethod, dmICMIntent, dmMediaType, dmDitherType, dmReserved1, dmReserved2, dmPanningWidth, dmPanningHeight;
     }
+    public const uint DM_BITSPERPEL = 0x00040000, DM_PELSWIDTH = 0x00080000, DM_PELSHEIGHT = 0x00100000;
+    public const uint CDS_UPDATEREGISTRY = 0x00000001;
+    public const int DISP_CHANGE_SUCCESSFUL = 0;
 }

@@ -24,6 +24,48 @@ static class UserHelper
     static int pendingFx = -1;            // son istenen efekt (-1 yok, 0 tam, 1 indir)
     static readonly BlockingCollection<AgentMsg> inProfile = new();  // profil iş parçacığının kuyruğu
 
+    // `user` kipi: yalnız iletiler için pencere kurulur, kanal ve profil iş parçacıkları ile
+    // bileşenler başlatılır; bu iş parçacığı ileti döngüsünde kalır.
+    public static unsafe void Run()
+    {
+        var inst = GetModuleHandleW(null);
+        // The open-mac tool finds this window by Apps.MsgClass under HWND_MESSAGE.
+        // RegisterClassExW copies the name, so the pinned string is enough.
+        fixed (char* cls = Apps.MsgClass)
+        {
+            var wc = new WNDCLASSEXW
+            {
+                cbSize = (uint)sizeof(WNDCLASSEXW),
+                lpfnWndProc = (nint)(delegate* unmanaged<IntPtr, uint, IntPtr, IntPtr, IntPtr>)&WndProc,
+                hInstance = inst,
+                lpszClassName = (nint)cls
+            };
+            RegisterClassExW(ref wc);
+        }
+        hwnd = CreateWindowExW(0, Apps.MsgClass, Apps.MsgClass, 0, 0, 0, 0, 0, HWND_MESSAGE, 0, inst, 0);
+        if (hwnd == IntPtr.Zero)
+        {
+            Log.Write($"[yardimci] pencere olusturulamadi ({Marshal.GetLastWin32Error()})");
+            return;
+        }
+        AddClipboardFormatListener(hwnd);
+        CursorSync.Init(hwnd, SendPipe);
+        // PipeLoop posts to hwnd, so the threads start only once it is set.
+        new Thread(PipeLoop) { IsBackground = true, Name = "pipe" }.Start();
+        new Thread(ProfileLoop) { IsBackground = true, Name = "profile" }.Start();
+        Coherence.Start(SendPipe);
+        Apps.Start(SendPipe);
+        UrlSchemes.Start(SendPipe);
+        Integrations.Start(SendPipe);
+        DisplayTopology.Start(SendPipe);
+        RunExe.Start(SendPipe);
+        while (GetMessageW(out var msg, 0, 0, 0) > 0)
+        {
+            TranslateMessage(ref msg);
+            DispatchMessageW(ref msg);
+        }
+    }
+
     [UnmanagedCallersOnly]
     static IntPtr WndProc(IntPtr h, uint m, IntPtr w, IntPtr l)
     {

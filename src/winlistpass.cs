@@ -36,9 +36,3 @@ record WinInfo
     [JsonPropertyName("cbb")]   public long[]? Cbb   { get; set; }
     [JsonPropertyName("cap")]   public long[]? Cap   { get; set; }
 }
-
-[JsonSerializable(typeof(AgentMsg))]
-[JsonSerializable(typeof(WinInfo[]))]
-[JsonSerializable(typeof(TrayInfo[]))]
-[JsonSourceGenerationOptions(DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
-internal partial class AgentJsonContext : JsonSerializerContext { }
