@@ -10,6 +10,7 @@ static class Program
             case "open-mac": return Apps.OpenMacCommand(args);
             case "user": UserHelper.Run(); return 0;
             case "worker": return NotifyWorker.Run();
+            case "service": return AgentService.Run();
             case "--selftest-placement": return CoherencePlacement.SelfTest();
             case "--selftest-popups": return CoherencePopups.SelfTest();
             case "--selftest-rate": return CoherenceRateGate.SelfTest();
@@ -24,7 +25,7 @@ static class Program
             case "--selftest-urlschemes": return UrlSchemes.SelfTest();
             case "--fixture-reg": return UrlSchemes.FixtureReg();
         }
-        Console.Error.WriteLine("kullanim: VmctlAgent user | worker | open-mac <yol> | --selftest-<placement|popups|rate|snap|taskbar|monitors|dpi|fgack|frame|modes|update|urlschemes> | --fixture-reg");
+        Console.Error.WriteLine("kullanim: VmctlAgent service | user | worker | open-mac <yol> | --selftest-<placement|popups|rate|snap|taskbar|monitors|dpi|fgack|frame|modes|update|urlschemes> | --fixture-reg");
         return 2;
     }
 }
