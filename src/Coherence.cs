@@ -263,6 +263,7 @@ internal static partial class Coherence
             // the last one.
             iconSent.Clear();
             lastKey = null;
+            flashing.Clear();
             Snapshot(true);
             ReportBlockers();
             ReportShellHook();

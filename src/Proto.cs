@@ -6,11 +6,12 @@ namespace VmctlAgent;
 /// <summary>
 /// Host ile (seri port) ve yardımcı ile (adlandırılmış kanal) aynı çerçeve: 4 bayt küçük-sonlu
 /// (little-endian) uzunluk, ardından o kadar baytlık UTF-8 JSON (AgentJsonContext ile AgentMsg).
-/// Bir pano iletisi 4 MiB metin ve base64'te 5 MiB PNG taşıyabildiğinden en büyük çerçeve 16 MiB.
+/// Bir pano iletisi 4 MiB metin ve base64'te 5 MiB PNG taşıyabilir; JSON '<' gibi karakterleri ve
+/// ASCII dışını altı baytlık \uXXXX yazdığından metin 24 MiB'a çıkar, bu yüzden en büyük çerçeve 32 MiB.
 /// </summary>
 internal static class Proto
 {
-    public const int MaxFrame = 16 * 1024 * 1024;
+    public const int MaxFrame = 32 * 1024 * 1024;
 
     /// <summary>
     /// Bir çerçevenin gövdesini okur. Akış biterse (başta ya da çerçeve ortasında) ya da uzunluk

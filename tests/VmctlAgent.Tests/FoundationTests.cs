@@ -45,6 +45,9 @@ public class ProtoTests
         Assert.Equal(("clipboard", "şğü\n"), (first?.Type, first?.Text));
         Assert.Equal(("status", "launch", "ok"), (second?.Type, second?.Kind, second?.Text));
         Assert.Null(Proto.ReadFrame(read));
+        // Both clipboard caps, with text that JSON writes as six bytes a character.
+        var big = new ClipContent { Text = new string('<', 4 * 1024 * 1024), Png = new byte[5 * 1024 * 1024] }.Limited().ToMsg();
+        Assert.Equal(big.Text, Proto.Decode(Proto.ReadFrame(new MemoryStream(Proto.Encode(big)).Read)!)?.Text);
     }
 
     [Fact]
