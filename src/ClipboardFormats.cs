@@ -267,8 +267,10 @@ internal static class ClipCodec {
             return list;
         }
         var rest = data[offset..];
-        // fWide: UTF-16 ya da ANSI yol listesi.
-        var strings = (wide ? Encoding.Unicode.GetString(rest[..(rest.Length &~ 1)]) : Encoding.Default.GetString(rest))
+        // fWide: UTF-16 ya da ANSI yol listesi. Encoding.Default .NET'te UTF-8'dir; ANSI listesi
+        // sistemin ANSI kod sayfasıyla (CP_ACP) çözülür, Windows dışında o yoksa UTF-8 kalır.
+        var ansi = CodePagesEncodingProvider.Instance.GetEncoding(0) ?? Encoding.Default;
+        var strings = (wide ? Encoding.Unicode.GetString(rest[..(rest.Length &~ 1)]) : ansi.GetString(rest))
             .Split('\0');
         foreach (var path in strings) {
             if (path.Length == 0) {

@@ -356,9 +356,9 @@ internal static partial class Coherence
             // The taskbar state is saved only on the first hide of a session, so repeated hides do
             // not overwrite the original with our own auto-hide-cleared state.
             if (savedAppBarState == uint.MaxValue) savedAppBarState = st;
-            // The state is also written to the registry so that a crash before restore can be
-            // undone at the next start.
-            SaveState(st);
+            // The saved original is also written to the registry so that a crash before restore
+            // can be undone at the next start.
+            SaveState(savedAppBarState);
             // Only the auto-hide bit is cleared. Other state bits are kept, and ABM_SETSTATE is
             // sent only when the value would change.
             d.lParam = (nint)(st & ~1u /*ABS_AUTOHIDE*/);

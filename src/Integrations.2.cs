@@ -8,6 +8,9 @@ internal static partial class Integrations
 {
     private static void ReadWorker(Process p)
     {
+        // Each started worker has one reader, the last to use it, so the process handle is
+        // released here when its output ends, whether it exited, was stopped or was replaced.
+        using var owned = p;
         try
         {
             string? line;
