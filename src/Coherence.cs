@@ -767,8 +767,7 @@ internal static partial class Coherence
                 200, 50, 2);
             if (o.Result != "ok")
             {
-                var now = GetForegroundWindow();
-                Log.Write($"[coherence] odak onayı {id:X}: {o.Result} {o.Ms:F0} ms, {o.Tries} deneme, ön plan {now}"
+                Log.Write($"[coherence] odak onayı {id:X}: {o.Result} {o.Ms:F0} ms, {o.Tries} deneme, ön plan {GetForegroundWindow()}"
                           + (pt is { } q ? $", noktada {RootAt(q)}" : ""));
             }
             send?.Invoke(Proto.Status("coh-fg", FgAck.Detail(id, o.Result, o.Ms, o.Tries, via)));
@@ -941,7 +940,7 @@ internal static partial class Coherence
                 n++;
                 GetWindowRect(c, out var r);
                 sb.Append(depth > 0 ? " >" : " ").Append(ClassOf(c)).Append('@')
-                  .Append((object)new FrameCrop.R(r.left, r.top, r.right, r.bottom))
+                  .Append(new FrameCrop.R(r.left, r.top, r.right, r.bottom))
                   .Append(IsWindowVisible(c) ? "" : "-");
                 if (depth == 0) Walk(c, 1);
             }
@@ -1215,9 +1214,8 @@ internal static partial class Coherence
             // The work area from before the first change is captured once. Later applies keep the
             // original, so ApplyWorkArea(false) restores the pre-coherence area.
             if (savedWorkArea is null && GetWorkArea(out var current)) savedWorkArea = current;
-            var ok = SystemParametersInfoW(47 /*SPI_SETWORKAREA*/, 0, ref area,
-                                           manual ? 0u : 2u /*SPIF_SENDCHANGE*/);
-            if (!ok)
+            if (!SystemParametersInfoW(47 /*SPI_SETWORKAREA*/, 0, ref area,
+                                       manual ? 0u : 2u /*SPIF_SENDCHANGE*/))
             {
                 Log.Write($"[coherence] SPI_SETWORKAREA {Marshal.GetLastWin32Error()}");
                 return;
@@ -1229,10 +1227,10 @@ internal static partial class Coherence
         else
         {
             appliedWorkArea = null;
-            if (savedWorkArea is { } job)
+            if (savedWorkArea is { } saved)
             {
                 savedWorkArea = null;
-                SystemParametersInfoW(47 /*SPI_SETWORKAREA*/, 0, ref job, 2 /*SPIF_SENDCHANGE*/);
+                SystemParametersInfoW(47 /*SPI_SETWORKAREA*/, 0, ref saved, 2 /*SPIF_SENDCHANGE*/);
             }
         }
     }
@@ -1247,10 +1245,10 @@ internal static partial class Coherence
     {
         // The work area is compared only on every eighth periodic tick, and never after the agent
         // has given up.
-        if (appliedWorkArea is not { } job
+        if (appliedWorkArea is not { } applied
             || (++workAreaCheck % 8) != 0 || workAreaGaveUp)
             return;
-        if (!GetWorkArea(out var current) || Same(current, job)) return;
+        if (!GetWorkArea(out var current) || Same(current, applied)) return;
         var now = Environment.TickCount64;
         // Reverts are counted only while they arrive within 30 s of each other. The fourth revert
         // in such a run stops the enforcement until the next non-manual ApplyWorkArea.
@@ -1280,10 +1278,10 @@ internal static partial class Coherence
     }
 
     // Tam ekran: on plandaki kok pencere bir ekrani ya da tum ekrani kapliyorsa.
-    private static bool FullscreenCandidate(nint fg, nint root, nint top, bool minimized, long ex,
-                                            bool tool, RECT wr, int sw, int sh)
+    private static bool FullscreenCandidate(nint fg, nint root, nint owner, bool minimized, long ex,
+                                            bool band, RECT wr, int sw, int sh)
     {
-        if (!detectFullscreen || fg != root || top != 0 || minimized || tool) return false;
+        if (!detectFullscreen || fg != root || owner != 0 || minimized || band) return false;
         if ((ex & 0x80 /*WS_EX_TOOLWINDOW*/) != 0) return false;
         // A 2 px tolerance is allowed on every edge, either against the whole primary screen or
         // against any single host screen.
@@ -1434,24 +1432,24 @@ internal static partial class Coherence
             // for its usable part.
             if (cl.Length < 2)
             {
-                if (appliedWorkArea is not { } job) return;
+                if (appliedWorkArea is not { } applied) return;
                 cl = [new RECT { right = GetSystemMetrics(0 /*SM_CXSCREEN*/),
                                  bottom = GetSystemMetrics(1 /*SM_CYSCREEN*/) }];
-                clw = [job];
+                clw = [applied];
             }
             var mi = new MaxMonInfo { cbSize = Marshal.SizeOf<MaxMonInfo>() };
             if (!MaxGetMonitorInfo(MaxMonitorFromWindow(h, 2 /*MONITOR_DEFAULTTONEAREST*/), ref mi)) return;
-            var hsize = VisibleRect(h);
-            var i = PreScreen(h, cl, mi.rcWork, hsize);
+            var vr = VisibleRect(h);
+            var i = PreScreen(h, cl, mi.rcWork, vr);
             // Candidate rectangles that a maximized or snapped window may fill, in this order: the
             // current monitor work area, the applied work area, the work area saved before ours,
             // and the full monitor. CoherenceSnap.Decide receives them to recognise the maximized
             // state.
             var pick = new List<CoherencePlacement.PRect> { MaxP(mi.rcWork) };
-            if (appliedWorkArea is { } job2) pick.Add(MaxP(job2));
+            if (appliedWorkArea is { } applied2) pick.Add(MaxP(applied2));
             if (savedWorkArea is { } sw) pick.Add(MaxP(sw));
             pick.Add(MaxP(mi.rcMonitor));
-            var (kind, clamp) = CoherenceSnap.Decide(MaxP(hsize), zoomed, arranged,
+            var (kind, clamp) = CoherenceSnap.Decide(MaxP(vr), zoomed, arranged,
                                                      [.. pick], MaxP(clw[i]));
             if (kind == CoherenceSnap.Kind.None)
             {
@@ -1463,15 +1461,15 @@ internal static partial class Coherence
             // widths, GetWindowRect minus visible rect, are added back so that SetWindowPos
             // receives window coordinates. Example: visible left 8 px inside the window rect with
             // rq.left 100 gives window left 92.
-            var t2 = new RECT { left = rq.left - (hsize.left - wr.left), top = rq.top - (hsize.top - wr.top),
-                                right = rq.right + (wr.right - hsize.right), bottom = rq.bottom + (wr.bottom - hsize.bottom) };
+            var t2 = new RECT { left = rq.left - (vr.left - wr.left), top = rq.top - (vr.top - wr.top),
+                                right = rq.right + (wr.right - vr.right), bottom = rq.bottom + (wr.bottom - vr.bottom) };
             var key = h.ToInt64();
             var now = Environment.TickCount64;
             // churn must be read before clampedTo is overwritten on the next line, because it
             // compares against the previous target.
             bool churn = clampedTo.TryGetValue(key, out var last) && MaxNear(last, rq);
             clampedTo[key] = rq;
-            if (MaxNear(hsize, rq)) { maxFuses.Remove(key); return; }
+            if (MaxNear(vr, rq)) { maxFuses.Remove(key); return; }
             // The same target was sent less than 400 ms ago, so this event is most likely the echo
             // of our own SetWindowPos. A single recheck is scheduled at send+500 instead of
             // counting another try.
@@ -1501,12 +1499,12 @@ internal static partial class Coherence
             maxSentAt[key] = now;
             SetWindowPos(h, 0, t2.left, t2.top, t2.right - t2.left, t2.bottom - t2.top,
                 0x4014 /*SWP_NOZORDER | SWP_NOACTIVATE | SWP_ASYNCWINDOWPOS*/);
-            Log.Write($"[coherence] {kind} {h.ToInt64():X} ekran {i}: {hsize.left},{hsize.top}-{hsize.right},{hsize.bottom} -> {rq.left},{rq.top}-{rq.right},{rq.bottom}");
+            Log.Write($"[coherence] {kind} {h.ToInt64():X} ekran {i}: {vr.left},{vr.top}-{vr.right},{vr.bottom} -> {rq.left},{rq.top}-{rq.right},{rq.bottom}");
         }
         catch (Exception e) { Log.Write($"[coherence] buyutme kancasi: {e.Message}"); }
     }
 
-    private static unsafe int PreScreen(nint h, RECT[] wa, RECT mon, RECT vr)
+    private static unsafe int PreScreen(nint h, RECT[] screens, RECT mon, RECT vr)
     {
         var wp = new MaxPlacement { length = sizeof(MaxPlacement) };
         if (MaxGetWindowPlacement(h, ref wp))
@@ -1520,10 +1518,10 @@ internal static partial class Coherence
                 rn.left += mon.left; rn.right += mon.left;
                 rn.top += mon.top; rn.bottom += mon.top;
             }
-            var i = ScreenOf(wa, rn);
+            var i = ScreenOf(screens, rn);
             if (i >= 0) return i;
         }
-        var fb = ScreenOf(wa, vr);
+        var fb = ScreenOf(screens, vr);
         // If neither the normal position nor the visible rect overlaps any screen, screen 0 is
         // used, so the caller can always index the array.
         return fb < 0 ? 0 : fb;
@@ -1677,15 +1675,15 @@ internal static partial class Coherence
         if (!IsWindow(h)) return;
         GetWindowThreadProcessId(h, out var pid);
         string? exe = null;
-        var oon = OpenProcess(0x1000 /*PROCESS_QUERY_LIMITED_INFORMATION*/, false, pid);
-        if (oon != 0)
+        var ph = OpenProcess(0x1000 /*PROCESS_QUERY_LIMITED_INFORMATION*/, false, pid);
+        if (ph != 0)
         {
             var buf = new char[1024];
             var n = (uint)buf.Length;
             fixed (char* pb = buf)
-                if (QueryFullProcessImageNameW(oon, 0, pb, ref n))
+                if (QueryFullProcessImageNameW(ph, 0, pb, ref n))
                     exe = new string(buf, 0, (int)n);
-            CloseHandle(oon);
+            CloseHandle(ph);
         }
         if (exe is null)
         {
@@ -1993,9 +1991,7 @@ internal static partial class Coherence
     private static bool PlaceNewWindow(nint h)
     {
         var id = h.ToInt64();
-        var (invScr, totScr) = CoherencePlacement.ParseScr(config.Scr);
-        var screens = invScr;
-        var unions = totScr;
+        var (screens, work) = CoherencePlacement.ParseScr(config.Scr);
         // Without host screen data, the primary screen serves as the single screen, and the
         // applied or current work area as its usable area.
         if (screens.Length == 0)
@@ -2008,7 +2004,7 @@ internal static partial class Coherence
             else if (GetWorkArea(out var wa)) lwa = wa;
             else lwa = new RECT { right = lw, bottom = lh };
             screens = [new CoherencePlacement.PRect(0, 0, lw, lh)];
-            unions = [PR(lwa)];
+            work = [PR(lwa)];
         }
         var pr = PR(VisibleRect(h));
         CoherencePlacement.PRect? busy = null;
@@ -2027,7 +2023,7 @@ internal static partial class Coherence
         // Recent placements of this window or of dead windows are dropped before Decide. The list
         // keeps the 16 newest, so new windows can be offset from them.
         placeRecent.RemoveAll(p => p.Id == id || !IsWindow((nint)p.Id));
-        var d = CoherencePlacement.Decide(pr, screens, unions, pri,
+        var d = CoherencePlacement.Decide(pr, screens, work, pri,
                                           placeRecent.Select(p => p.Rect).ToList());
         if (d is not { } dv) return false;
         var (q, dscr, how) = dv;

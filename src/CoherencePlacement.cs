@@ -75,32 +75,31 @@ internal static class CoherencePlacement
         // Overlap is counted against whole frames, not work areas, so a window under the menu bar
         // still counts as being on that screen.
         var overlapped = 0;
-        var firstOverlap = -1;
+        var lastOverlap = -1;
         for (var i = 0; i < frames.Length; i++)
         {
             if (frames[i].Overlap(w) > 0)
             {
                 overlapped++;
-                firstOverlap = i;
+                lastOverlap = i;
             }
         }
         PRect target;
-        // firstOverlap is the last matching index, which is only meaningful when exactly one
-        // screen matched.
+        // lastOverlap is only meaningful when exactly one screen matched.
         if (overlapped == 1)
         {
-            target = work[firstOverlap];
+            target = work[lastOverlap];
             // Size shrinks to the work area, so target.R - dw >= target.L and Clamp never gets min
             // > max. Example: top 1800, height 600, work bottom 2086 gives ty = 2086 - 600 = 1486.
             var dw = Math.Min(w.W, target.W);
             var dh = Math.Min(w.H, target.H);
             var tx = Math.Clamp(w.L, target.L, target.R - dw);
             var ty = Math.Clamp(w.T, target.T, target.B - dh);
-            return (PRect.Xywh(tx, ty, dw, dh), firstOverlap, "it");
+            return (PRect.Xywh(tx, ty, dw, dh), lastOverlap, "it");
         }
         // An out-of-range preferred screen falls back to the main screen, index 0.
-        var src = preferred >= 0 && preferred < work.Length ? preferred : 0;
-        var area = work[src];
+        var screen = preferred >= 0 && preferred < work.Length ? preferred : 0;
+        var area = work[screen];
         var dw2 = Math.Min(w.W, area.W);
         var dh2 = Math.Min(w.H, area.H);
         var baseX = area.L + ((area.W - dw2) / 2);
@@ -129,7 +128,7 @@ internal static class CoherencePlacement
         }
         // The message reports "ortala" whenever the final spot equals the centre, including after
         // falling back from a cascade.
-        return (PRect.Xywh(px, py, dw2, dh2), src, px == baseX && py == baseY ? "ortala" : "basamak");
+        return (PRect.Xywh(px, py, dw2, dh2), screen, px == baseX && py == baseY ? "ortala" : "basamak");
     }
 
     /// <summary>scr çıktısı 8n sayı → ekranlar + çalışma alanları. Kısa/şekilsiz → boş.</summary>
@@ -172,7 +171,7 @@ internal static class CoherencePlacement
         Check("scr çözümü", $"{frames.Length}/{work[1]}", "2/1800,50 1800x2104");
         Check("scr kısa → boş", ParseScr(new long[] { 1, 2, 3 }).Frames.Length, 0);
 
-        PRect? P(PRect w, int pref, PRect[] others) { var d = Decide(w, frames, work, pref, others); return d?.Target; }
+        PRect? P(PRect w, int pref, PRect[] others) => Decide(w, frames, work, pref, others)?.Target;
 
         Check("ana ekranda sığan", P(X(100, 100, 800, 600), 0, Array.Empty<PRect>()), null);
         Check("ikinci ekranda sığan (kayıtlı yer korunur)", P(X(2000, 300, 900, 700), 0, Array.Empty<PRect>()), null);

@@ -66,16 +66,16 @@ internal static class CoherenceSnap
     ///  control message meant and places it on the target screen. Only a
     ///  vertical maximize counts unless the agent maximized the element.</summary>
     public static (Kind Kind, PRect Target) Decide(PRect anchor, bool cohMax,
-        bool agentMax, PRect[] elements, PRect fallback)
+        bool agentMax, PRect[] elements, PRect screen)
     {
         // A degenerate target screen yields no snap; the anchor comes back unchanged so the caller
         // keeps the window where it is.
-        if (fallback.W <= 0 || fallback.H <= 0)
+        if (screen.W <= 0 || screen.H <= 0)
             return (Kind.None, anchor);
         // The coherence maximize flag wins outright, before any element is examined, and fills the
         // whole target screen.
         if (cohMax)
-            return (Kind.Max, fallback);
+            return (Kind.Max, screen);
         foreach (PRect e in elements)
         {
             if (e.W <= 0 || e.H <= 0)
@@ -102,8 +102,8 @@ internal static class CoherenceSnap
                 continue;
             // Each axis is rebuilt on the target screen from its span, so a half or quarter on one
             // element maps to the same half or quarter on another screen.
-            var (xs, xe) = Place(horiz, anchor.L, anchor.R, fallback.L, fallback.R);
-            var (ys, ye) = Place(vert, anchor.T, anchor.B, fallback.T, fallback.B);
+            var (xs, xe) = Place(horiz, anchor.L, anchor.R, screen.L, screen.R);
+            var (ys, ye) = Place(vert, anchor.T, anchor.B, screen.T, screen.B);
             return (kind, new PRect(xs, ys, xe, ye));
         }
         return (Kind.None, anchor);
@@ -122,27 +122,27 @@ internal static class CoherenceSnap
     /// <summary>The screen vertically overlapping the one at index whose
     ///  middle lies past it in the direction, the nearest one; the first
     ///  wins ties. -1 when none.</summary>
-    public static int Neighbor(PRect[] elements, int index, int dir)
+    public static int Neighbor(PRect[] screens, int index, int dir)
     {
         int pick = -1;
         // Sums of L and R stand for doubled centres, avoiding a division and the rounding it
         // brings; long keeps the sum from overflowing.
-        long anchor = (long)elements[index].L + elements[index].R;
-        for (int i = 0; i < elements.Length; i++)
+        long anchor = (long)screens[index].L + screens[index].R;
+        for (int i = 0; i < screens.Length; i++)
         {
             // Skipped are the screen itself, zero-width screens and screens that share no vertical
             // range with it, so a screen stacked above or below never counts as a neighbour.
-            if (i == index || elements[i].W <= 0
-                || Math.Min(elements[i].B, elements[index].B) <= Math.Max(elements[i].T, elements[index].T))
+            if (i == index || screens[i].W <= 0
+                || Math.Min(screens[i].B, screens[index].B) <= Math.Max(screens[i].T, screens[index].T))
                 continue;
-            long c = (long)elements[i].L + elements[i].R;
+            long c = (long)screens[i].L + screens[i].R;
             // Only screens whose centre lies strictly past the current one in the direction
             // qualify; equal centres are excluded.
             if (dir < 0 ? c >= anchor : c <= anchor)
                 continue;
             if (pick >= 0)
             {
-                long pc = (long)elements[pick].L + elements[pick].R;
+                long pc = (long)screens[pick].L + screens[pick].R;
                 // A later candidate replaces the pick only when strictly nearer, so the first of
                 // equally near screens is kept.
                 if (!(dir < 0 ? c > pc : c < pc))
@@ -251,15 +251,15 @@ internal static class CoherenceSnap
                 fail++;
             Console.WriteLine($"{(ok ? "ok  " : "FAIL")} {name}: {got}{(ok ? "" : $" (beklenen {want})")}");
         }
-        string DecideText(PRect anchor, bool coh, bool agent, PRect element, PRect[] screens)
+        string DecideText(PRect anchor, bool coh, bool agent, PRect screen, PRect[] screens)
         {
             var (kind, target) = Decide(anchor, coh, agent,
-                screens.Length > 0 ? screens : mons, element);
+                screens.Length > 0 ? screens : mons, screen);
             return $"{kind} {target}";
         }
-        static string KeyText(KeyCmd cmd, KeyState state, PRect element, bool cohMax, PRect[] screens)
+        static string KeyText(KeyCmd cmd, KeyState state, PRect window, bool cohMax, PRect[] screens)
         {
-            var (act, st, target, idx) = Key(cmd, state, element, cohMax, screens);
+            var (act, st, target, idx) = Key(cmd, state, window, cohMax, screens);
             return act == KeyAct.Place ? $"{act} {st} {target} @{idx}" : $"{act} {st} @{idx}";
         }
 
@@ -321,15 +321,15 @@ internal static class CoherenceSnap
         // The key path: the screen found, the agent's state, the moves.
         var two = new[] { monL, monR };
         var split3 = new[] { Xywh(0, 50, 1200, 2036), Xywh(1200, 50, 1200, 2036), Xywh(2400, 50, 1200, 2036) };
-        var upperFull = Xywh(300, 300, 1000, 700); // ajan alanında, ekran 1
-        var upperFull2 = Xywh(2000, 400, 1000, 700); // ekran 2
-        Check("key Win+Sol ekran 1", KeyText(KeyCmd.Left, KeyState.None, upperFull, false, two),
+        var free1 = Xywh(300, 300, 1000, 700); // ajan alanında, ekran 1
+        var free2 = Xywh(2000, 400, 1000, 700); // ekran 2
+        Check("key Win+Sol ekran 1", KeyText(KeyCmd.Left, KeyState.None, free1, false, two),
             $"Place Left {Xywh(0, 50, 900, 2036)} @0");
-        Check("key Win+Sağ ekran 1", KeyText(KeyCmd.Right, KeyState.None, upperFull, false, two),
+        Check("key Win+Sağ ekran 1", KeyText(KeyCmd.Right, KeyState.None, free1, false, two),
             $"Place Right {Xywh(900, 50, 900, 2036)} @0");
-        Check("key Win+Sol ekran 2", KeyText(KeyCmd.Left, KeyState.None, upperFull2, false, two),
+        Check("key Win+Sol ekran 2", KeyText(KeyCmd.Left, KeyState.None, free2, false, two),
             $"Place Left {Xywh(1800, 50, 900, 2036)} @1");
-        Check("key Win+Sağ ekran 2", KeyText(KeyCmd.Right, KeyState.None, upperFull2, false, two),
+        Check("key Win+Sağ ekran 2", KeyText(KeyCmd.Right, KeyState.None, free2, false, two),
             $"Place Right {Xywh(2700, 50, 900, 2036)} @1");
         Check("key büyütülmüş ekran 2 → sol yarı", KeyText(KeyCmd.Left, KeyState.None, monR, true, two),
             $"Place Left {Xywh(1800, 50, 900, 2036)} @1");
@@ -351,7 +351,7 @@ internal static class CoherenceSnap
         Check("key sol yarı + Win+Sağ → geri",
             KeyText(KeyCmd.Right, KeyState.Left, Xywh(1800, 50, 900, 2036), false, two),
             $"Restore None @1");
-        Check("key Win+Shift+Up ekran 2", KeyText(KeyCmd.VertMax, KeyState.None, upperFull2, false, two),
+        Check("key Win+Shift+Up ekran 2", KeyText(KeyCmd.VertMax, KeyState.None, free2, false, two),
             $"Place VertMax {Xywh(2000, 50, 1000, 2036)} @1");
         Check("key Win+Shift+Up taşan pencere ekrana itilir",
             KeyText(KeyCmd.VertMax, KeyState.None, Xywh(1500, 400, 1000, 700), false, two),
@@ -369,7 +369,7 @@ internal static class CoherenceSnap
             KeyText(KeyCmd.Down, KeyState.VertMax, Xywh(2000, 50, 1000, 2036), false, two),
             $"Restore None @1");
         Check("key Win+Down serbest → Windows",
-            KeyText(KeyCmd.Down, KeyState.None, upperFull, false, two),
+            KeyText(KeyCmd.Down, KeyState.None, free1, false, two),
             $"Pass None @0");
         // Three screens: the neighbor rules.
         Check("key split3 orta ekran sol yarı + Win+Sol → ekran 1 sağ yarı",
@@ -385,17 +385,17 @@ internal static class CoherenceSnap
             KeyText(KeyCmd.Left, KeyState.None, Xywh(2000, 0, 400, 40), false, two),
             $"Place Left {Xywh(1800, 50, 900, 2036)} @1");
         Check("key tek ekran (coh screens off)",
-            KeyText(KeyCmd.Left, KeyState.None, upperFull, false, new[] { full }),
+            KeyText(KeyCmd.Left, KeyState.None, free1, false, new[] { full }),
             $"Place Left {Xywh(0, 50, 1800, 2036)} @0");
         Check("key tek ekran sol yarı + Win+Sol yok say",
             KeyText(KeyCmd.Left, KeyState.Left, Xywh(0, 50, 1800, 2036), false, new[] { full }),
             $"Ignore Left @0");
         Check("key tek ekran tek genişlik bölünür",
-            KeyText(KeyCmd.Right, KeyState.None, upperFull, false,
+            KeyText(KeyCmd.Right, KeyState.None, free1, false,
                 new[] { Xywh(0, 50, 1801, 2036) }),
             $"Place Right {Xywh(900, 50, 901, 2036)} @0");
         Check("key ekran yok → Windows",
-            KeyText(KeyCmd.Left, KeyState.None, upperFull, false, Array.Empty<PRect>()),
+            KeyText(KeyCmd.Left, KeyState.None, free1, false, Array.Empty<PRect>()),
             $"Pass None @-1");
         Console.WriteLine($"selftest-snap: {n - fail}/{n} {(fail == 0 ? "ok" : "FAIL")}");
         return fail == 0 ? 0 : 1;

@@ -39,20 +39,20 @@ internal static class CoherenceTaskbar
     [System.ThreadStatic]
     private static List<(Box mon, Box work, bool primary)>? monBuf;
 
-    // Saf seçim (selftest’de de). Üretim: “a” Shell_TrayWnd + Shell_SecondaryTrayWnd
-    // pencereleri; “b” EnumDisplayMonitors ile monitörlerin rcMonitor’u.
-    public static List<Box> Build(IReadOnlyList<Box> a, IReadOnlyList<Box> b)
+    // Saf seçim (selftest’de de). Üretim: “trays” Shell_TrayWnd + Shell_SecondaryTrayWnd
+    // pencereleri; “monitors” EnumDisplayMonitors ile monitörlerin rcMonitor’u.
+    public static List<Box> Build(IReadOnlyList<Box> trays, IReadOnlyList<Box> monitors)
     {
         var output = new List<Box>();
-        foreach (var tray in a)
+        foreach (var tray in trays)
         {
             if (tray.Empty) continue;
             // With no monitor list there is nothing to clip against, so the bar is passed through
             // unchanged.
-            if (b.Count == 0) { output.Add(tray); continue; }
+            if (monitors.Count == 0) { output.Add(tray); continue; }
             // Monitörle en çok örtüşen; hiçbir monitörle kesişmeyen atılır.
             Box best = default; long bestArea = 0;
-            foreach (var mon in b)
+            foreach (var mon in monitors)
             {
                 var part = tray.Clip(mon);
                 // A strict comparison keeps the first monitor on a tie. Monitors puts the primary
@@ -60,12 +60,12 @@ internal static class CoherenceTaskbar
                 if (part.Area > bestArea) { bestArea = part.Area; best = mon; }
             }
             if (bestArea == 0) continue;
-            var beyaz = tray.Clip(best);
+            var clipped = tray.Clip(best);
             // Çok büyük “kesişim”: iki eksende de ekranın yarısından kalın çubuk atılır
-            if (beyaz.W * 2 > best.W && beyaz.H * 2 > best.H) continue;
+            if (clipped.W * 2 > best.W && clipped.H * 2 > best.H) continue;
             // Box is a record struct, so Contains compares by value. A tray reported twice is
             // added once.
-            if (!output.Contains(beyaz)) output.Add(beyaz);
+            if (!output.Contains(clipped)) output.Add(clipped);
         }
         return output;
     }
@@ -119,10 +119,9 @@ internal static class CoherenceTaskbar
             // GetDpiForWindow returns 0 for a missing or invalid window, so the system DPI is used
             // then.
             if (dpi == 0) dpi = GetDpiForSystem();
-            var tb = Build(trays, mons);
             // An empty tray list still yields an empty array. Only work becomes null, and only
             // when both monitor enumeration and SPI_GETWORKAREA fail.
-            return (Flat(tb), monworks.Count > 0 ? Flat(monworks) : null, DpiPercent(dpi));
+            return (Flat(Build(trays, mons)), monworks.Count > 0 ? Flat(monworks) : null, DpiPercent(dpi));
         }
         catch (Exception e)
         {
@@ -172,52 +171,52 @@ internal static class CoherenceTaskbar
     {
         // Returns 0 only when every check passes; otherwise it returns 1.
         int n = 0, fail = 0;
-        void K(string a, string? c, string b) { n++; if (c != b) { fail++; Console.WriteLine($"FAIL {a}: {c} != {b}"); } else Console.WriteLine("ok   " + a); }
+        void Check(string name, string? got, string want) { n++; if (got != want) { fail++; Console.WriteLine($"FAIL {name}: {got} != {want}"); } else Console.WriteLine("ok   " + name); }
 
         var mon = new Box(0, 0, 3600, 2250); // birincil monitör (3600x2250)
         var mon2 = new Box(3600, 0, 5520, 1200); // ikinci monitör (1920x1200)
 
-        K("tek ekran, %200 görev çubuğu 96 px", Ki(Build([new Box(0, 2154, 3600, 2250)], [mon])),
+        Check("tek ekran, %200 görev çubuğu 96 px", FlatText(Build([new Box(0, 2154, 3600, 2250)], [mon])),
           "0,2154,3600,96");
-        K("dokunmatik görev çubuğu 144 px (tahmin bandı 120'den kalın)", Ki(Build([new Box(0, 2106, 3600, 2250)], [mon])),
+        Check("dokunmatik görev çubuğu 144 px (tahmin bandı 120'den kalın)", FlatText(Build([new Box(0, 2106, 3600, 2250)], [mon])),
           "0,2106,3600,144");
-        K("%300 normal görev çubuğu 48×3 = 144 px (1920x1200 sanal)", Ki(Build([new Box(0, 1056, 1920, 1200)], [new Box(0, 0, 1920, 1200)])),
+        Check("%300 normal görev çubuğu 48×3 = 144 px (1920x1200 sanal)", FlatText(Build([new Box(0, 1056, 1920, 1200)], [new Box(0, 0, 1920, 1200)])),
           "0,1056,1920,144");
-        K("otomatik gizli: ekranda kalan 2 px şerit", Ki(Build([new Box(0, 2248, 3600, 2346)], [mon])),
+        Check("otomatik gizli: ekranda kalan 2 px şerit", FlatText(Build([new Box(0, 2248, 3600, 2346)], [mon])),
           "0,2248,3600,2");
-        K("tümüyle ekran dışı atılır", Ki(Build([new Box(0, 2260, 3600, 2356)], [mon])), "");
+        Check("tümüyle ekran dışı atılır", FlatText(Build([new Box(0, 2260, 3600, 2356)], [mon])), "");
         // The second bar 3590..5530 overlaps mon2 most, so it is clipped to 3600..5520: x 3600,
         // width 1920, height 48.
-        K("ikincil monitör kendi ekranına kırpılır", Ki(Build([new Box(0, 2154, 3600, 2250), new Box(3590, 1152, 5530, 1200)], [mon, mon2])),
+        Check("ikincil monitör kendi ekranına kırpılır", FlatText(Build([new Box(0, 2154, 3600, 2250), new Box(3590, 1152, 5530, 1200)], [mon, mon2])),
           "0,2154,3600,96,3600,1152,1920,48");
-        K("sol kenar (dikey) görev çubuğu", Ki(Build([new Box(0, 0, 96, 2250)], [mon])),
+        Check("sol kenar (dikey) görev çubuğu", FlatText(Build([new Box(0, 0, 96, 2250)], [mon])),
           "0,0,96,2250");
-        K("bozuk: ekranın yarısından kalın (iki eksen) atılır", Ki(Build([new Box(0, 0, 3600, 2250)], [mon])), "");
-        K("boş dikdörtgen atılır, yinelenen bir kez",
-          Ki(Build([new Box(5, 5, 5, 50), new Box(0, 2154, 3600, 2250), new Box(0, 2154, 3600, 2250)], [mon])),
+        Check("bozuk: ekranın yarısından kalın (iki eksen) atılır", FlatText(Build([new Box(0, 0, 3600, 2250)], [mon])), "");
+        Check("boş dikdörtgen atılır, yinelenen bir kez",
+          FlatText(Build([new Box(5, 5, 5, 50), new Box(0, 2154, 3600, 2250), new Box(0, 2154, 3600, 2250)], [mon])),
           "0,2154,3600,96");
-        K("görev çubuğu yok: boş dizi", Ki(Build([], [mon])), "");
-        K("monitör bilinmiyor: olduğu gibi", Ki(Build([new Box(0, 2154, 3600, 2250)], [])), "0,2154,3600,96");
-        K("dpi 96/144/192/240/288/0", string.Join(",", new uint[] { 96u, 144, 192, 240, 288, 0 }.Select(d => DpiPercent(d)?.ToString() ?? "null")),
+        Check("görev çubuğu yok: boş dizi", FlatText(Build([], [mon])), "");
+        Check("monitör bilinmiyor: olduğu gibi", FlatText(Build([new Box(0, 2154, 3600, 2250)], [])), "0,2154,3600,96");
+        Check("dpi 96/144/192/240/288/0", string.Join(",", new uint[] { 96u, 144, 192, 240, 288, 0 }.Select(d => DpiPercent(d)?.ToString() ?? "null")),
           "100,150,200,250,300,null");
         WinInfo[] empty = [];
-        var full = Kj(Proto.Windows(1, 3600, 2250, null, empty, new long[] { 0, 2106, 3600, 144 }, new long[] { 0, 74, 3600, 2032 }, 200));
-        K("tb/work/dpi yazılır", (full.Contains("\"tb\":[0,2106,3600,144]") && full.Contains("\"work\":[0,74,3600,2032]")
+        var full = FrameJson(Proto.Windows(1, 3600, 2250, null, empty, new long[] { 0, 2106, 3600, 144 }, new long[] { 0, 74, 3600, 2032 }, 200));
+        Check("tb/work/dpi yazılır", (full.Contains("\"tb\":[0,2106,3600,144]") && full.Contains("\"work\":[0,74,3600,2032]")
             && full.Contains("\"dpi\":200")).ToString(), "True");
-        var nulled = Kj(Proto.Windows(1, 3600, 2250, null, empty, null, null, null));
-        K("eski biçim: alan yok", (nulled.Contains("\"tb\"") || nulled.Contains("\"work\"") || nulled.Contains("\"dpi\"")).ToString(), "False");
+        var nulled = FrameJson(Proto.Windows(1, 3600, 2250, null, empty, null, null, null));
+        Check("eski biçim: alan yok", (nulled.Contains("\"tb\"") || nulled.Contains("\"work\"") || nulled.Contains("\"dpi\"")).ToString(), "False");
         var back = Proto.Decode(System.Text.Encoding.UTF8.GetBytes(full));
-        K("geri çözülür", back is not null ? $"{string.Join(",", back.Tb ?? [])}|{string.Join(",", back.Work ?? [])}|{back.Dpi}" : "null",
+        Check("geri çözülür", back is not null ? $"{string.Join(",", back.Tb ?? [])}|{string.Join(",", back.Work ?? [])}|{back.Dpi}" : "null",
           "0,2106,3600,144|0,74,3600,2032|200");
-        K("WindowsKey görev çubuğuna duyarlı", Proto.WindowsKey(3600, 2250, null, empty, new long[] { 0, 2154, 3600, 96 }, null, null)
+        Check("WindowsKey görev çubuğuna duyarlı", Proto.WindowsKey(3600, 2250, null, empty, new long[] { 0, 2154, 3600, 96 }, null, null)
             .SequenceEqual(Proto.WindowsKey(3600, 2250, null, empty, new long[] { 0, 2106, 3600, 144 }, null, null)).ToString(), "False");
         Console.WriteLine($"selftest-taskbar: {n - fail}/{n} ok");
         return fail == 0 ? 0 : 1;
     }
 
-    internal static string Ki(IEnumerable<Box> a) => string.Join(",", (Flat(a)));
+    internal static string FlatText(IEnumerable<Box> a) => string.Join(",", Flat(a));
     /// <summary>
     /// Skips the first four bytes of the encoded message before reading the rest as UTF-8 text.
     /// </summary>
-    internal static string Kj(byte[] a) => System.Text.Encoding.UTF8.GetString(a, 4, a.Length - 4);
+    internal static string FrameJson(byte[] a) => System.Text.Encoding.UTF8.GetString(a, 4, a.Length - 4);
 }

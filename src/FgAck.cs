@@ -23,10 +23,10 @@ internal static class FgAck
     /// <summary>Bekçi: <paramref name="isFront"/> gelene, <paramref name="isAlive"/> düşene ya da
     /// <paramref name="capMs"/> dolana kadar bekler. Her <paramref name="retryMs"/> geçtiğinde
     /// <paramref name="tryFront"/> yeniden çağrılır; adımlar arasında
-    /// <c>sleep(retryEvery)</c> yapılır. Zaman <paramref name="tick"/>'ten alınır.</summary>
+    /// <c>sleep(pollMs)</c> yapılır. Zaman <paramref name="tick"/>'ten alınır.</summary>
     public static Outcome Wait(Func<bool> isFront, Func<bool> isAlive, Action tryFront,
                                Func<double> tick, Action<int> sleep,
-                               double capMs = 200, double retryMs = 50, int retryEvery = 2)
+                               double capMs = 200, double retryMs = 50, int pollMs = 2)
     {
         var t0 = tick();
         // Counts the initial attempt, so Tries is 1 when no retry happened.
@@ -43,7 +43,7 @@ internal static class FgAck
             // After a retry the next one is due retryMs after that moment, not on a fixed grid;
             // with the defaults retries happen at 50, 100 and 150 ms.
             if (now >= retryAt) { tryFront(); tries++; retryAt = now + retryMs; }
-            sleep(retryEvery);
+            sleep(pollMs);
         }
     }
 
