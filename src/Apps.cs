@@ -288,9 +288,9 @@ static partial class Apps
                 // cbData is the UTF-16 byte count with no terminator. The pointer is valid only
                 // inside the fixed block, and the synchronous send finishes within it.
                 var cds = new COPYDATASTRUCT { dwData = CopyMagicMac, cbData = (uint)(p.Length * 2), lpData = (nint)buf };
-                // 0x004A is WM_COPYDATA. 0x0002 is SMTO_ABORTIFHUNG, and the timeout is 5 seconds.
+                // 0x0002 is SMTO_ABORTIFHUNG, and the timeout is 5 seconds.
                 // The result is ignored, so the tool returns 0 once the agent window exists.
-                SendMessageTimeoutW(w, 0x004A, 0, ref cds, 0x0002, 5000, out _);
+                SendMessageTimeoutW(w, Native.WM_COPYDATA, 0, ref cds, 0x0002, 5000, out _);
             }
         }
         return 0;

@@ -131,7 +131,7 @@ internal static partial class CursorSync
         hookShow = SetWinEventHook(EVENT_OBJECT_SHOW, EVENT_OBJECT_HIDE, IntPtr.Zero, proc, 0, 0, WINEVENT_OUTOFCONTEXT);
         hookName = SetWinEventHook(EVENT_OBJECT_NAMECHANGE, EVENT_OBJECT_NAMECHANGE, IntPtr.Zero, proc, 0, 0, WINEVENT_OUTOFCONTEXT);
         // Kancanin kacirdigi degisiklikler icin yoklama
-        SetTimer(hwnd, UP, 250, (IntPtr)(delegate* unmanaged[Stdcall]<IntPtr, uint, nuint, uint, void>)&OnTimer);
+        SetTimer(hwnd, TimerPoll, 250, (IntPtr)(delegate* unmanaged[Stdcall]<IntPtr, uint, nuint, uint, void>)&OnTimer);
         last = null;
         Log.Write($"[imlec] istemci imleci etkin: {cache.Count} sistem imleci onbellekte, {hidden}/{Ocr.Length} gizlendi");
         Poll();
@@ -140,7 +140,7 @@ internal static partial class CursorSync
     private static void Disable()
     {
         active = false;
-        KillTimer(hwnd, UP);
+        KillTimer(hwnd, TimerPoll);
         if (hookShow != IntPtr.Zero)
         {
             UnhookWinEvent(hookShow);
@@ -344,7 +344,7 @@ internal static partial class CursorSync
 
     private const int OBJID_CURSOR = -9;
     private const uint CURSOR_SHOWING = 0x00000001;
-    private const uint UP = unchecked((uint)0x7C01);
+    private const uint TimerPoll = 0x7C01;
     private const uint DI_NORMAL = 0x3;
     private const uint WM_CURSOR_MODE = 0x8020;
     private const uint EVENT_OBJECT_SHOW = 0x8002, EVENT_OBJECT_HIDE = 0x8003, EVENT_OBJECT_NAMECHANGE = 0x800C;

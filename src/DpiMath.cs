@@ -6,25 +6,25 @@ static class DpiMath
     // Windows olcek adimlari (%).
     public static readonly int[] Steps = { 100, 125, 150, 175, 200, 225, 250, 300, 350, 400, 450, 500 };
 
-    // dpi: en kucuk goreli deger; onerilen adimin sirasi -dpi'dir.
-    static int RecommendedIndex(int dpi) => Math.Clamp(-dpi, 0, Steps.Length - 1);
+    // min: en kucuk goreli deger; onerilen adimin sirasi -min'dir.
+    static int RecommendedIndex(int min) => Math.Clamp(-min, 0, Steps.Length - 1);
     /// <summary>
     /// A relative step is offset from the recommended index. For example, Percent(-2, -4) gives
     /// index 4 - 2 = 2, which is 150.
     /// </summary>
-    public static int Percent(int rel, int dpi) => Steps[Math.Clamp(RecommendedIndex(dpi) + rel, 0, Steps.Length - 1)];
-    // Verilen orana en yakin adimin goreli degeri, [dpi, max] araligina
+    public static int Percent(int rel, int min) => Steps[Math.Clamp(RecommendedIndex(min) + rel, 0, Steps.Length - 1)];
+    // Verilen orana en yakin adimin goreli degeri, [min, max] araligina
     // sikistirilir (-4@200 -> 100; -2@200 -> 150; 3@200 -> 300).
-    public static int RelFor(int percent, int dpi, int max)
+    public static int RelFor(int percent, int min, int max)
     {
         // Because the comparison is strict, a tie keeps the lower step. For example, 275 is
         // equally far from 250 and 300, and resolves to 250.
         int best = 0;
         for (int i = 1; i < Steps.Length; i++)
             if (Math.Abs(Steps[i] - percent) < Math.Abs(Steps[best] - percent)) best = i;
-        // Math.Max keeps the upper bound from falling below dpi, since Math.Clamp throws when min
-        // exceeds max. In that case the result is dpi.
-        return Math.Clamp(best - RecommendedIndex(dpi), dpi, Math.Max(dpi, max));
+        // Math.Max keeps the upper bound from falling below min, since Math.Clamp throws when min
+        // exceeds max. In that case the result is min.
+        return Math.Clamp(best - RecommendedIndex(min), min, Math.Max(min, max));
     }
 
     // Kendi kendine sinama: sonuclari konsola yazar, hata varsa 1 doner.

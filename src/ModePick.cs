@@ -89,8 +89,8 @@ internal static class ModePick
             if (!ok) fail++;
             System.Console.WriteLine($"{(ok ? "ok  " : "FAIL")} {c.n}: {c.cw}x{c.ch} -> {(got >= 0 ? $"{c.m[got].W}x{c.m[got].H}" : "yok")} (beklenen #{c.expect}, gelen #{got})");
         }
-        bool annLin = SameAspect(1366, 768, 1920, 1080) && SameAspect(1360, 768, 1920, 1080) && !SameAspect(1440, 1080, 1920, 1080);
-        if (!annLin) { fail++; System.Console.WriteLine("FAIL SameAspect"); } else System.Console.WriteLine("ok   SameAspect");
+        bool aspectOk = SameAspect(1366, 768, 1920, 1080) && SameAspect(1360, 768, 1920, 1080) && !SameAspect(1440, 1080, 1920, 1080);
+        if (!aspectOk) { fail++; System.Console.WriteLine("FAIL SameAspect"); } else System.Console.WriteLine("ok   SameAspect");
         // The count adds 1 for the SameAspect check alongside the table cases.
         System.Console.WriteLine(fail == 0 ? $"MODES OK ({cases.Length + 1})" : $"MODES BASARISIZ ({fail})");
         // The result is usable as a process exit code: 0 when every case passes, 1 otherwise.

@@ -28,7 +28,7 @@ internal sealed class OverlappedFile : IDisposable
     public static OverlappedFile? Open(string path, out int err)
     {
         SafeFileHandle sh = Native.CreateFileW(path,
-            0xC0000000 /*GENERIC_READ|GENERIC_WRITE*/, 0, 0, 3 /*OPEN_EXISTING*/, 0x40000000 /*OVERLAPPED*/, 0);
+            0xC0000000 /*GENERIC_READ|GENERIC_WRITE*/, 0, 0, Native.OPEN_EXISTING, Native.FILE_FLAG_OVERLAPPED, 0);
         err = sh.IsInvalid ? Marshal.GetLastWin32Error() : 0;
         if (sh.IsInvalid) { sh.Dispose(); return null; }
         return new OverlappedFile(sh);

@@ -52,8 +52,7 @@ internal static class SharedProfile
             if (!zPresent) { plan.Add((f, Act.Keep, null)); continue; }
             // A folder is redirected only when sharing is on, the share name passes ValidShare and
             // its wire name is in the capable set.
-            bool mineActive = enabled && valid && capable.Contains(f.Wire);
-            if (mineActive)
+            if (enabled && valid && capable.Contains(f.Wire))
             {
                 // hedef klasor paylasimda varsa yonlendir; yoksa kayitli orijinal varsa geri al,
                 // o da yoksa dokunma.

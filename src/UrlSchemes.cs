@@ -7,7 +7,7 @@ using Microsoft.Win32;
 namespace VmctlAgent;
 
 /// <summary>
-/// url-schemes-request (taslak §11.10/§11.11): HKCU\Software\Classes + HKLM\Software\Classes
+/// url-schemes-request: HKCU\Software\Classes + HKLM\Software\Classes
 /// altını tarar; URL Protocol değeri bulunan, sema komutu (…\shell\open\command varsayılan
 /// değeri) çözülebilen, engel listede olmayan her anahtar bir "kayıt" olur. Çıktı regedit/.reg
 /// formatındadır: [HKEY_CURRENT_USER\Software\Classes\steam] … @="URL:Steam Protocol" …
@@ -128,7 +128,7 @@ internal static class UrlSchemes
         return sb.ToString();
     }
 
-    /// <summary>Bağlantı doğruluğu (§11.10): null = geçerli; aksi (durum, neden). Sema yasak
+    /// <summary>Bağlantı doğruluğu: null = geçerli; aksi (durum, neden). Sema yasak
     /// listede ⇒ invalid; kayıtsız ⇒ unregistered (açıcı URL Protocol anahtarlarından bakar).</summary>
     internal static (string State, string Reason)? Validate(string? url, Func<string, bool> isRegistered, out string scheme)
     {
@@ -275,8 +275,7 @@ internal static class UrlSchemes
             new Entry("HKEY_CURRENT_USER\\Software\\Classes", "x-tool", null,
                 "\"C:\\a\\b.exe\"\r\n \"%1\"")
         };
-        string text = FormatReg(entries, out bool truncated);
-        Console.Write(text);
+        Console.Write(FormatReg(entries, out _));
         return 0;
     }
 

@@ -101,11 +101,11 @@ static class UserHelper
                     }
                 case WM_COPYDATA:
                     {
-                        // Komşu süreçten uygulama kimliği gelir, ana bilgisayarda açılır.
-                        var appId = Apps.FromCopyData(l);
-                        if (appId != null)
+                        // Komşu süreçten (open-mac) yol gelir, ana bilgisayarda açılır.
+                        var path = Apps.FromCopyData(l);
+                        if (path != null)
                         {
-                            Apps.OpenOnMac(appId);
+                            Apps.OpenOnMac(path);
                             // Returning 1 tells the sending process the copy-data request was
                             // handled.
                             return new IntPtr(1);
